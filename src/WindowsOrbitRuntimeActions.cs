@@ -8,7 +8,7 @@ public class WindowsOrbitRuntimeActions : IOrbitRuntimeActions {
         // The runtime records itself in the 32-bit view of the registry, also on 64-bit Windows.
         using (var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
         using (var key = machine.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\14.0\VC\Runtimes\x64"))
-            return key != null && 1.Equals(key.GetValue("Installed"));
+            return key != null && Equals(key.GetValue("Installed"), 1);
     }
 
     public string DownloadInstaller() {
