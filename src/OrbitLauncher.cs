@@ -297,7 +297,11 @@ public static class OrbitLauncher {
         // code is 2, the same as for a bad --wait-pid.
         if (declineUpdate && !checkOnly) return 2;
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-        if (checkOnly) { try { string version = Update(delegate {}, delegate { return !declineUpdate; }); File.WriteAllText(Path.Combine(Root, "updater-test-result.json"), Json.Serialize(new { ok = true, version = version })); return 0; } catch (Exception e) { File.WriteAllText(Path.Combine(Root, "updater-test-result.json"), Json.Serialize(new { ok = false, error = e.Message })); return 1; } }
+        // The mutex name is derived from a SHA-256 of the lower-cased root, so two launchers
+        // serialize only when they point at the same client folder, whatever casing the path uses.
+        // The hash also keeps backslashes and colons out of the kernel object name.
+        bool ownsMutex = false; Mutex guard; using (var hash = SHA256.Create()) guard = new Mutex(false, "Local\\OrbitUpdater-" + BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(Root.ToLowerInvariant()))).Replace("-", ""));
+        if (checkOnly) { try { try { ownsMutex = guard.WaitOne(60000); } catch (AbandonedMutexException) { ownsMutex = true; } if (!ownsMutex) throw new IOException("Another Orbit launcher is still checking for updates. Please try again shortly."); string version = Update(delegate {}, delegate { return !declineUpdate; }); File.WriteAllText(Path.Combine(Root, "updater-test-result.json"), Json.Serialize(new { ok = true, version = version })); return 0; } catch (Exception e) { File.WriteAllText(Path.Combine(Root, "updater-test-result.json"), Json.Serialize(new { ok = false, error = e.Message })); return 1; } finally { if (ownsMutex) guard.ReleaseMutex(); guard.Dispose(); } }
         Application.EnableVisualStyles();
         var form = new Form { Text = "Orbit / Client updater", Size = new Size(570, 285), StartPosition = FormStartPosition.CenterScreen, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, BackColor = Color.FromArgb(15,24,34), ForeColor = Color.White };
         var title = new Label { Text = "ORBIT", Location = new Point(24,18), Size = new Size(480,30), Font = new Font("Segoe UI",18,FontStyle.Bold), ForeColor = Color.FromArgb(237,200,126) };
@@ -314,9 +318,9 @@ public static class OrbitLauncher {
             bool play = true;
             try {
                 await Task.Run(delegate {
-                    // The launcher waits up to 30 seconds only for the client from this root. An
-                    // ArgumentException means the process is already gone and is ignored.
-                    if (waitPid > 0) { try { using (var old = Process.GetProcessById(waitPid)) if (!old.HasExited && string.Equals(old.MainModule.FileName, Path.Combine(Root, "NorneTro.exe"), StringComparison.OrdinalIgnoreCase) && !old.WaitForExit(30000)) throw new IOException("Orbit did not finish closing. Close it and reopen the launcher."); } catch (ArgumentException) {} }
+                    // The launcher waits up to 30 seconds only for the client from this root. A process
+                    // that is already gone, exits meanwhile or whose image cannot be read is ignored.
+                    if (waitPid > 0) { try { using (var old = Process.GetProcessById(waitPid)) if (!old.HasExited && string.Equals(old.MainModule.FileName, Path.Combine(Root, "NorneTro.exe"), StringComparison.OrdinalIgnoreCase) && !old.WaitForExit(30000)) throw new IOException("Orbit did not finish closing. Close it and reopen the launcher."); } catch (ArgumentException) {} catch (InvalidOperationException) {} catch (Win32Exception) {} }
                     Update(delegate(string text, int percent) { form.Invoke(new Action(delegate { status.Text = text; bar.Value = Math.Max(0, Math.Min(100, percent)); })); },
                     delegate(string availableVersion) { return (bool)form.Invoke((Func<bool>)delegate {
                         return MessageBox.Show(form, "A new Orbit client (" + availableVersion + ") is available.\n\nWould you like to download it now?\n\nChoose No to play with your installed client.",
@@ -345,10 +349,6 @@ public static class OrbitLauncher {
             }
             working = false; form.Close();
         };
-        // The mutex name is derived from a SHA-256 of the lower-cased root, so two launchers
-        // serialize only when they point at the same client folder, whatever casing the path uses.
-        // The hash also keeps backslashes and colons out of the kernel object name.
-        bool ownsMutex = false; Mutex guard; using (var hash = SHA256.Create()) guard = new Mutex(false, "Local\\OrbitUpdater-" + BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(Root.ToLowerInvariant()))).Replace("-", ""));
         // The mutex is taken before the form runs, so a second launcher for the same root waits up
         // to 60 seconds and then gives up with exit code 1. An abandoned mutex counts as owned,
         // because the previous holder exited without releasing it. The lock is released only when
