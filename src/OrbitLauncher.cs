@@ -19,7 +19,7 @@ public static class OrbitLauncher {
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 16777216 };
     private static readonly CancellationTokenSource DownloadCancellation = new CancellationTokenSource();
     private static string Root, ConfigPath;
-    private static bool TestHttp;
+    private static bool AllowLocalHttp;
     private static readonly string[] EssentialFiles = new[] {
         "NorneTro.exe", "NorneTro.dll", "init.lua", "libEGL.dll", "libGLESv2.dll", "d3dcompiler_47.dll",
         "data/things/860/Tibia.dat", "data/things/860/Tibia.spr",
@@ -102,7 +102,7 @@ public static class OrbitLauncher {
     }
 
     private static string Hash(string path) { using (var sha256 = SHA256.Create()) using (var stream = File.OpenRead(path)) return BitConverter.ToString(sha256.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
-    private static Uri CheckedUrl(string value) { var uri = new Uri(value, UriKind.Absolute); if (uri.Scheme != "https" && !(TestHttp && uri.Scheme == "http" && uri.IsLoopback)) throw new InvalidDataException("Update files must use HTTPS."); return uri; }
+    private static Uri CheckedUrl(string value) { var uri = new Uri(value, UriKind.Absolute); if (uri.Scheme != "https" && !(AllowLocalHttp && uri.Scheme == "http" && uri.IsLoopback)) throw new InvalidDataException("Update files must use HTTPS."); return uri; }
     /// <summary>
     /// Maps a manifest path to a full path under Root. It allows only forward-slash relative paths
     /// without empty, "." or ".." segments, and only the listed client files or the data, modules,
@@ -291,7 +291,7 @@ public static class OrbitLauncher {
         int waitPid = 0;
         for (int i = 0; i < args.Length; i++) if (args[i] == "--wait-pid" && i + 1 < args.Length) { if (!int.TryParse(args[++i], out waitPid) || waitPid <= 0) return 2; }
             else if (args[i] == "--root" && i + 1 < args.Length) Root = Path.GetFullPath(args[++i]).TrimEnd(Path.DirectorySeparatorChar);
-            else if (args[i] == "--check-only") checkOnly = true; else if (args[i] == "--decline-update") declineUpdate = true; else if (args[i] == "--allow-local-http") TestHttp = true;
+            else if (args[i] == "--check-only") checkOnly = true; else if (args[i] == "--decline-update") declineUpdate = true; else if (args[i] == "--allow-local-http") AllowLocalHttp = true;
         ConfigPath = Path.Combine(Root, "OrbitLauncher.json");
         // --decline-update is meaningful only together with --check-only. Without it, the exit
         // code is 2, the same as for a bad --wait-pid.
