@@ -226,8 +226,7 @@ public static class OrbitLauncher {
                 // can resume on the next run, and identical content is fetched only once.
                 string cached = Path.Combine(Root, ".orbit-updater", "download-cache", file.sha256.ToLowerInvariant() + ".part");
                 OrbitAssetDownload.Fetch(CheckedUrl(file.url), cached, file.size, file.sha256, delegate (long received, string detail) {
-                    double receivedMegabytes = received / 1048576.0;
-                    string total = receivedMegabytes.ToString("0.0") + " / " + (file.size / 1048576.0).ToString("0.0") + " MB";
+                    string total = (received / 1048576.0).ToString("0.0") + " / " + (file.size / 1048576.0).ToString("0.0") + " MB";
                     // Download progress fills the range 5–75 by bytes across all changes. For
                     // example, with 100 MB in total, 40 MB already completed and 10 MB received,
                     // the bar shows 5 + 70·50/100 = 40. If every change is empty, the bar shows
